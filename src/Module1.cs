@@ -47,6 +47,25 @@ internal partial class Module1
     [FixedAddressValueType]
     internal static unsafe delegate*<void>* __onexitend_app_domain;
 
+    internal unsafe delegate void MidiOutProc(HMIDIOUT__* MidiOut, uint Msg, uint Instance, uint Param1, uint Param2);
+
+    internal unsafe delegate void MidiInProc(HMIDIIN__* MidiIn, uint Msg, void* Instance, midihdr_tag* Param1, void* Param2);
+
+    internal static tMIDIInPortState ay;
+    internal static unsafe midihdr_tag* aw;
+    internal static uint ar;
+    internal static uint aq;
+    internal static unsafe HMIDIIN__* at;
+    internal static uint au;
+    internal static unsafe HWND__* av;
+    internal static bool ax;
+    internal static tMIDIOutPortState ba;
+    internal static readonly unsafe MidiOutProc MidiOutCallbackDelegate = MidiOutCallback;
+    internal static readonly IntPtr bb = Marshal.GetFunctionPointerForDelegate(MidiOutCallbackDelegate);
+    internal static readonly unsafe MidiInProc MidiInCallbackDelegate = MidiInCallback;
+    internal static readonly IntPtr MidiInCallbackPointer = Marshal.GetFunctionPointerForDelegate(MidiInCallbackDelegate);
+    internal static readonly byte[] MidiInRing = new byte[2048];
+
     [DllImport("*", EntryPoint = "??3@YAXPAX@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     [PreserveSig]
     public static extern unsafe void delete(void* p0);
@@ -106,12 +125,12 @@ internal partial class Module1
     ///Return Type: MMRESULT->unsigned int 
     ///lphMidiIn: LPHMIDIIN->HMIDIIN__**
     ///uDeviceID: UINT->unsigned int
-    ///dwCallback: DWORD->unsigned int
-    ///dwInstance: DWORD->unsigned int
+    ///dwCallback: DWORD_PTR->void*
+    ///dwInstance: DWORD_PTR->void*
     ///dwFlags: DWORD->unsigned int
     [DllImport("winmm.dll", EntryPoint = "midiInOpen", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
     [PreserveSig]
-    public static extern unsafe uint midiInOpen(HMIDIIN__* *lphMidiIn, uint uDeviceID, uint dwCallback, uint dwInstance, uint dwFlags);
+    public static extern unsafe uint midiInOpen(HMIDIIN__* *lphMidiIn, uint uDeviceID, void* dwCallback, void* dwInstance, uint dwFlags);
 
     ///Return Type: MMRESULT->unsigned int 
     ///hMidiOut: HMIDIOUT__*
@@ -165,12 +184,12 @@ internal partial class Module1
     ///Return Type: MMRESULT->unsigned int 
     ///lphMidiOut: LPHMIDIOUT->HMIDIOUT__**
     ///uDeviceID: UINT->unsigned int
-    ///dwCallback: DWORD->unsigned int
-    ///dwInstance: DWORD->unsigned int
+    ///dwCallback: DWORD_PTR->void*
+    ///dwInstance: DWORD_PTR->void*
     ///dwFlags: DWORD->unsigned int
     [DllImport("winmm.dll", EntryPoint = "midiOutOpen", CallingConvention = CallingConvention.StdCall, SetLastError = true), SuppressUnmanagedCodeSecurity]
     [PreserveSig]
-    public static extern unsafe uint midiOutOpen(HMIDIOUT__* *lphMidiOut, uint uDeviceID, uint dwCallback, uint dwInstance, uint dwFlags);
+    public static extern unsafe uint midiOutOpen(HMIDIOUT__* *lphMidiOut, uint uDeviceID, void* dwCallback, void* dwInstance, uint dwFlags);
 
     ///Return Type: DWORD->unsigned int 
     ///dwFlags: DWORD->unsigned int
@@ -416,6 +435,13 @@ internal partial class Module1
         return length;
     }
 
+    internal static unsafe uint ek([In] cMetaEvent* e)
+    {
+        byte* data = MetaEventGetData(e);
+        uint tempo = ((uint)data[0] << 16) | ((uint)data[1] << 8) | data[2]; // microseconds per quarter note
+        return tempo;
+    }
+
     internal static unsafe cMIDIEvent* MidiEventInit([In][Out] cMIDIEvent* e)
     {
         e->ucMIDIEvent = 0;
@@ -633,6 +659,73 @@ internal partial class Module1
         return count;
     }
 
+    internal static unsafe uint ez([In][Out] cMIDIInPort* e, uint uiPortNumber)
+    {
+        HMIDIIN__* handle;
+        uint result = midiInOpen(&handle, uiPortNumber, (void*)Module1.MidiInCallbackPointer, e, 196608u/*CALLBACK_FUNCTION*/);
+        if (result != 0u)
+        {
+            return result;
+        }
+        Module1.at = handle;
+        e->uiPortNumber = uiPortNumber;
+        int count = Math.Min(e->iNumBuffers, e->iMaxNumBuffers);
+        if (Module1.aw != null)
+        {
+            delete((void*)Module1.aw);
+        }
+        if (e->aszMIDIInHdrData != null)
+        {
+            delete((void*)e->aszMIDIInHdrData);
+        }
+        Module1.aw = (midihdr_tag*)@new((uint)(count * 64));
+        e->aszMIDIInHdrData = (sbyte*)@new((uint)(count * e->iBufferSize));
+        for (int i = 0; i < count && result == 0u; i = i + 1)
+        {
+            midihdr_tag* header = Module1.aw + i;
+            *header = default(midihdr_tag);
+            header->lpData = e->aszMIDIInHdrData + i * e->iBufferSize;
+            header->dwBufferLength = (uint)e->iBufferSize;
+            result = midiInPrepareHeader(handle, header, 64u);
+            if (result == 0u)
+            {
+                result = midiInAddBuffer(handle, header, 64u);
+            }
+        }
+        Module1.ar = 0u;
+        Module1.aq = 0u;
+        Module1.ax = true;
+        if (result == 0u)
+        {
+            result = midiInStart(handle);
+        }
+        return result;
+    }
+
+    internal static unsafe void MidiInCallback([In] HMIDIIN__* MidiIn, uint Msg, void* Instance, midihdr_tag* Param1, void* Param2)
+    {
+        switch (Msg)
+        {
+            case 961u: // MIM_OPEN
+                Module1.ay = tMIDIInPortState.Open;
+                break;
+            case 962u: // MIM_CLOSE
+                Module1.ay = tMIDIInPortState.Closed;
+                break;
+            case 964u: // MIM_LONGDATA
+                for (uint i = 0u; i < Param1->dwBytesRecorded; i = i + 1u)
+                {
+                    Module1.MidiInRing[Module1.ar] = (byte)Param1->lpData[i];
+                    Module1.ar = (Module1.ar + 1u) % 2048u;
+                }
+                if (Module1.ax)
+                {
+                    midiInAddBuffer(MidiIn, Param1, 64u);
+                }
+                break;
+        }
+    }
+
     internal static unsafe uint FormatMessage(uint dwFlags, void* lpSource, uint dwMessageId, uint dwLanguageId, char* lpBuffer, uint nSize, sbyte** Arguments)
     {
         uint result = FormatMessageW(dwFlags, lpSource, dwMessageId, dwLanguageId, lpBuffer, nSize, Arguments);
@@ -651,7 +744,7 @@ internal partial class Module1
     internal static unsafe uint MidiOutPortOpen([In][Out] cMIDIOutPort* e, uint DeviceIden)
     {
         uint result;
-        uint openResult = midiOutOpen((HMIDIOUT__**)e, DeviceIden, (uint)Module1.bb/*MidiOutCallback*/, (uint)e, 196608u/*CALLBACK_FUNCTION*/);
+        uint openResult = midiOutOpen((HMIDIOUT__**)e, DeviceIden, (void*)Module1.bb/*MidiOutCallback*/, e, 196608u/*CALLBACK_FUNCTION*/);
         result = openResult;
         return result;
     }
@@ -720,7 +813,7 @@ internal partial class Module1
 
     internal static unsafe void MidiPortSendPacket([In] cMIDIPort* e)
     {
-        fl((cMIDIOutPort*)e, e->uiMidiOutPortIndex, (uint)e->hFirstUpdateHeader);
+        fl((cMIDIOutPort*)e, e->uiMidiOutPortIndex, e->hFirstUpdateHeader);
         fx(e);
     }
 
@@ -767,7 +860,7 @@ internal partial class Module1
         }
         else
         {
-            fl((cMIDIOutPort*)e, e->uiMidiOutPortIndex, (uint)e->hFirstUpdateHeader);
+            fl((cMIDIOutPort*)e, e->uiMidiOutPortIndex, e->hFirstUpdateHeader);
             sent = true;
         }
         return sent;
@@ -776,6 +869,106 @@ internal partial class Module1
     internal static unsafe void MidiPortSetFile([In][Out] cMIDIPort* e, void* hFileHandle)
     {
         e->hFileHandle = hFileHandle;
+    }
+
+    internal static unsafe uint fl([In] cMIDIOutPort* e, uint uiPortIndex, byte* pucPacket)
+    {
+        midihdr_tag header = default(midihdr_tag);
+        uint length = 1u;
+        while (pucPacket[length - 1u] != 247) // EndOfSysex
+        {
+            length = length + 1u;
+        }
+        header.lpData = (sbyte*)pucPacket;
+        header.dwBufferLength = length;
+        header.dwBytesRecorded = length;
+        uint result = midiOutPrepareHeader(e->hMIDIOut, &header, 64u);
+        if (result == 0u)
+        {
+            result = midiOutLongMsg(e->hMIDIOut, &header, 64u);
+            midiOutUnprepareHeader(e->hMIDIOut, &header, 64u);
+        }
+        return result;
+    }
+
+    // The packets are those of the MIDI File Dump (universal non-real-time SysEx, sub-ID 07),
+    // sent to the device id 66, which TransferParseInput also takes back.
+    internal static unsafe void fv([In][Out] cMIDIPort* e, tHeaderType HeaderType)
+    {
+        X10FileTransfer* transfer = (X10FileTransfer*)e;
+        byte* packet = e->hFirstUpdateHeader;
+        string fileType = HeaderType == tHeaderType.UnlockDefaults ? "UNLK" : HeaderType == tHeaderType.LockDefaults ? "LOCK" : "X10 ";
+        int length = 0;
+        packet[length++] = 240; // SysEx
+        packet[length++] = 126; // non-real-time
+        packet[length++] = 66;  // device id
+        packet[length++] = 7;   // file dump
+        packet[length++] = 1;   // header
+        packet[length++] = 0;   // sender's id
+        for (int i = 0; i < 4; i = i + 1)
+        {
+            packet[length++] = (byte)fileType[i];
+        }
+        for (int i = 0; i < 4; i = i + 1)
+        {
+            packet[length++] = (byte)((transfer->iFileSize >> (7 * i)) & 127); // 7 bits a byte, LSB first
+        }
+        char* name = transfer->szFilePath;
+        for (char* c = name; c != null && *c != 0; c = c + 1)
+        {
+            if (*c == '\\' || *c == '/')
+            {
+                name = c + 1;
+            }
+        }
+        for (; name != null && *name != 0 && length < 200; name = name + 1)
+        {
+            packet[length++] = (byte)(*name >= ' ' && *name < 127 ? *name : '_');
+        }
+        packet[length] = 247; // EndOfSysex
+    }
+
+    internal static unsafe void fx([In][Out] cMIDIPort* e)
+    {
+        byte* packet = e->hFirstUpdateHeader;
+        byte* data = stackalloc byte[112];
+        uint read = 0u;
+        if (ReadFile(e->hFileHandle, data, 112u, &read, null) == 0 || read == 0u)
+        {
+            packet[0] = 240;
+            packet[1] = 126;
+            packet[2] = 66;
+            packet[3] = 123; // end of file
+            packet[4] = (byte)(e->uiPacketsSent % 128);
+            packet[5] = 247;
+            e->uiCurrentX10State = 11;
+            return;
+        }
+        int length = 7;
+        for (uint i = 0u; i < read; i = i + 7u)
+        {
+            int msbIndex = length++;
+            packet[msbIndex] = 0;
+            for (uint j = i; j < i + 7u && j < read; j = j + 1u)
+            {
+                packet[msbIndex] = (byte)(packet[msbIndex] | ((data[j] >> 7) << (int)(6u - (j - i))));
+                packet[length++] = (byte)(data[j] & 127);
+            }
+        }
+        packet[0] = 240;
+        packet[1] = 126;
+        packet[2] = 66;
+        packet[3] = 7;
+        packet[4] = 2; // data packet
+        packet[5] = (byte)(e->uiPacketsSent % 128);
+        packet[6] = (byte)(length - 8); // encoded bytes minus one
+        byte checksum = 0;
+        for (int i = 1; i < length; i = i + 1)
+        {
+            checksum = (byte)(checksum ^ packet[i]);
+        }
+        packet[length] = checksum;
+        packet[length + 1] = 247;
     }
 
     internal static unsafe cSysexEvent* SysexEventInit([In][Out] cSysexEvent* e)
@@ -819,8 +1012,32 @@ internal partial class Module1
         return retval;
     }
 
+    internal static unsafe FenderMidiFile* MidiFileInit([In][Out] FenderMidiFile* e)
+    {
+        *e = default(FenderMidiFile);
+        MidiHeaderInit((tMidiHeader*)((byte*)e + 1580));
+        TrackInit((tMtrkHeader*)((byte*)e + 1596));
+        return e;
+    }
+
+    internal static unsafe void gn([In][Out] FenderMidiFile* e)
+    {
+        if (e->hFileIn != null && e->hFileIn != (void*)(-1))
+        {
+            CloseHandle(e->hFileIn);
+        }
+        if (e->hFileOut != null && e->hFileOut != (void*)(-1))
+        {
+            CloseHandle(e->hFileOut);
+        }
+        e->hFileIn = null;
+        e->hFileOut = null;
+        TrackFree((tMtrkHeader*)((byte*)e + 1596));
+        MidiHeaderFree((tMidiHeader*)((byte*)e + 1580));
+    }
+
     [STAThread]
-    internal static int main(string[] args)
+    internal static int Main(string[] args)
     {
         int retval = 0;
         Application.EnableVisualStyles();
@@ -1005,6 +1222,111 @@ internal partial class Module1
         e->bPostProcess = 1;
     }
 
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gt([In][Out] FenderMidiFile* e)
+    {
+        tMidiHeader* header = (tMidiHeader*)((byte*)e + 1580);
+        byte* bytes = (byte*)MidiHeaderGetBytes(header);
+        uint read = 0u;
+        bool result = ReadFile(e->hFileIn, bytes, (uint)MidiHeaderGetSize(header), &read, null) != 0
+            && read == (uint)MidiHeaderGetSize(header)
+            && bytes[0] == 'M' && bytes[1] == 'T' && bytes[2] == 'h' && bytes[3] == 'd'
+            && MidiHeaderGetLength(header) == 6u;
+        return result;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gv([In][Out] FenderMidiFile* e)
+    {
+        tMtrkHeader* track = (tMtrkHeader*)((byte*)e + 1596);
+        byte* bytes = (byte*)track;
+        uint read = 0u;
+        if (ReadFile(e->hFileIn, bytes, (uint)TrackGetHeaderSize(track), &read, null) == 0
+            || read != (uint)TrackGetHeaderSize(track)
+            || bytes[0] != 'M' || bytes[1] != 'T' || bytes[2] != 'r' || bytes[3] != 'k')
+        {
+            return false;
+        }
+        TrackAllocate(track);
+        bool result = ReadFile(e->hFileIn, TrackGetData(track), TrackGetLength(track), &read, null) != 0
+            && read == TrackGetLength(track);
+        return result;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gu([In][Out] FenderMidiFile* e)
+    {
+        tMidiHeader* header = (tMidiHeader*)((byte*)e + 1580);
+        uint written = 0u;
+        bool result = WriteFile(e->hFileOut, MidiHeaderGetBytes(header), (uint)MidiHeaderGetSize(header), &written, null) != 0
+            && written == (uint)MidiHeaderGetSize(header);
+        return result;
+    }
+
+    // Writes the track as records: the delta time (scaled by MidiFileAdjustDeltaTime), a count and
+    // the bytes of every MIDI and SysEx event of that time. The ticks of meta events count towards
+    // the next record; after a tempo change they count at the tempo before it.
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gw([In][Out] FenderMidiFile* e)
+    {
+        tMtrkHeader* track = (tMtrkHeader*)((byte*)e + 1596);
+        uint trackLength = TrackGetLength(track);
+        byte* output = (byte*)@new(trackLength * 4u + 16u);
+        uint outLength = 8u;
+        uint ticks = 0u;
+        bool more = true;
+        e->iDataInBuf = 0;
+        while (more && !MidiFileIsAborted(e))
+        {
+            more = TrackReadEvent(track) && track->uiReadPos <= trackLength;
+            ticks = ticks + TrackGetDeltaTime(track);
+            bool isData = more && TrackGetEvent(track) != 255;
+            if (e->iDataInBuf != 0 && (!more || isData && ticks != 0u))
+            {
+                byte* record = MidiFileBuildTrackEvent(e);
+                for (int i = 0; i < e->iRealTrkLen; i = i + 1)
+                {
+                    output[outLength++] = record[i];
+                }
+                e->iDataInBuf = 0;
+            }
+            if (isData)
+            {
+                if (e->iDataInBuf == 0)
+                {
+                    MidiFileAdjustDeltaTime(e, ticks);
+                    e->bAdjustedMidiTempo = 0;
+                    ticks = 0u;
+                }
+                tMtrkHeader.tMtrkEventType eventType = TrackGetEvent(track) == 240 ? tMtrkHeader.tMtrkEventType.SYSEX : tMtrkHeader.tMtrkEventType.MIDIEV;
+                byte* data = eventType == tMtrkHeader.tMtrkEventType.MIDIEV && TrackIsRunningStatus(track)
+                    ? TrackGetMidiEventData(track, eventType)
+                    : TrackGetEventData(track, eventType);
+                MidiFileAppendData(e, data, TrackGetEventLength(track, eventType));
+            }
+            else if (more && TrackGetMetaType(track) == 81 && ticks != 0u) // set tempo
+            {
+                e->bAdjustedMidiTempo = 1;
+            }
+        }
+        bool result = !MidiFileIsAborted(e) && track->bEndOfTrk == 0 && track->uiReadPos <= trackLength;
+        if (result)
+        {
+            for (int i = 0; i < 4; i = i + 1)
+            {
+                output[i] = *((byte*)track + i); // MTrk
+            }
+            for (int i = 0; i < 4; i = i + 1)
+            {
+                output[4 + i] = (byte)((outLength - 8u) >> (24 - 8 * i));
+            }
+            uint written = 0u;
+            result = WriteFile(e->hFileOut, output, outLength, &written, null) != 0 && written == outLength;
+        }
+        delete(output);
+        return result;
+    }
+
     internal static unsafe int CopyFilePath([In][Out] a.n* _Dest, [In] char* _Source)
     {
         int result = wcscpy_s((char*)_Dest, 260u, _Source);
@@ -1040,7 +1362,7 @@ internal partial class Module1
 
     internal static unsafe uint MidiHeaderGetFormat([In] tMidiHeader* e)
     {
-        uint format = ((uint)e->dwFormatField[0] << 8) + e->dwFormatField[1];
+        uint format = ((uint)(byte)e->dwFormatField[0] << 8) + (byte)e->dwFormatField[1];
         return format;
     }
 
@@ -1113,11 +1435,11 @@ internal partial class Module1
         bool result = true;
         if (e->cEvent == 255) // ucMetaEvent
         {
-            MetaEventSetType((cMetaEvent*)((byte*)e + 28), hx(e));
-            MetaEventSetLength((cMetaEvent*)((byte*)e + 28), hw(e));
-            if (hy(e, MetaEventGetData((cMetaEvent*)((byte*)e + 28)), (int)MetaEventGetLength((cMetaEvent*)((byte*)e + 28))))
+            MetaEventSetType(&e->cMetaEvent, hx(e));
+            MetaEventSetLength(&e->cMetaEvent, hw(e));
+            if (hy(e, MetaEventGetData(&e->cMetaEvent), (int)MetaEventGetLength(&e->cMetaEvent)))
             {
-                int metaType = MetaEventGetType((cMetaEvent*)((byte*)e + 28));
+                int metaType = MetaEventGetType(&e->cMetaEvent);
                 switch (metaType)
                 {
                     case 47: // end of track
@@ -1125,7 +1447,7 @@ internal partial class Module1
                         break;
                     case 81: // set tempo
                         e->dwLastTempoVTime = e->dwCurTempoVTime;
-                        e->dwCurTempoVTime = (int)ek((cMetaEvent*)((byte*)e + 28));
+                        e->dwCurTempoVTime = (int)ek(&e->cMetaEvent);
                         break;
                 }
             }
@@ -1228,7 +1550,7 @@ internal partial class Module1
 
     internal static unsafe byte TrackGetMetaType([In] tMtrkHeader* e)
     {
-        byte metaType = MetaEventGetType((cMetaEvent*)((byte*)e + 28));
+        byte metaType = MetaEventGetType(&e->cMetaEvent);
         return metaType;
     }
 
@@ -1236,6 +1558,99 @@ internal partial class Module1
     {
         uint tempo = (uint)e->dwLastTempoVTime;
         return tempo;
+    }
+
+    internal static unsafe tMtrkHeader* TrackInit([In][Out] tMtrkHeader* e)
+    {
+        *e = default(tMtrkHeader);
+        e->dwCurTempoVTime = 500000; // the tempo before the first set-tempo event
+        e->dwLastTempoVTime = 500000;
+        MetaEventInit(&e->cMetaEvent);
+        MidiEventInit((cMIDIEvent*)((byte*)e + 40));
+        SysexEventInit((cSysexEvent*)((byte*)e + 56));
+        return e;
+    }
+
+    internal static unsafe void TrackFree([In][Out] tMtrkHeader* e)
+    {
+        if (e->pucTrack != null)
+        {
+            delete(e->pucTrack);
+        }
+        MetaEventFree(&e->cMetaEvent);
+        MidiEventFree((cMIDIEvent*)((byte*)e + 40));
+        SysexEventFree((cSysexEvent*)((byte*)e + 56));
+    }
+
+    // The track readers read at uiReadPos; a read past the end of the track leaves uiReadPos
+    // past it, which ends the conversion.
+    internal static unsafe uint hv([In][Out] tMtrkHeader* e)
+    {
+        uint value = 0u;
+        byte next;
+        int count = 0;
+        do
+        {
+            next = hz(e);
+            value = (value << 7) | (uint)(next & 127);
+            count = count + 1;
+        }
+        while ((next & 128) != 0 && count < 4);
+        return value;
+    }
+
+    internal static unsafe byte hz([In][Out] tMtrkHeader* e)
+    {
+        byte value = 0;
+        if (e->uiReadPos < (uint)e->dwTrackLength)
+        {
+            value = *((byte*)e->pucTrack + e->uiReadPos);
+        }
+        e->uiReadPos = e->uiReadPos + 1u;
+        return value;
+    }
+
+    internal static unsafe byte hx([In][Out] tMtrkHeader* e)
+    {
+        return hz(e);
+    }
+
+    internal static unsafe uint hw([In][Out] tMtrkHeader* e)
+    {
+        return hv(e);
+    }
+
+    // Copies at most the 256 bytes that the event buffers hold, and skips the rest.
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool hy([In][Out] tMtrkHeader* e, byte* pucData, int iLength)
+    {
+        if (e->uiReadPos + (uint)iLength > (uint)e->dwTrackLength)
+        {
+            e->uiReadPos = (uint)e->dwTrackLength + 1u;
+            return false;
+        }
+        for (int i = 0; i < iLength && i < 256; i = i + 1)
+        {
+            pucData[i] = *((byte*)e->pucTrack + e->uiReadPos + i);
+        }
+        e->uiReadPos = e->uiReadPos + (uint)iLength;
+        return true;
+    }
+
+    // A SysEx event: F0, then its data, which a record holds whole or not at all.
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool il([In][Out] tMtrkHeader* e, byte* pucData, uint* puiLength)
+    {
+        uint length = hv(e);
+        *puiLength = 0u;
+        if (length >= 256u)
+        {
+            e->uiReadPos = (uint)e->dwTrackLength + 1u;
+            return false;
+        }
+        *pucData = 240;
+        *puiLength = length + 1u;
+        return hy(e, pucData + 1, (int)length);
     }
 
     internal static unsafe void TransferStep([In][Out] X10FileTransfer* e)
@@ -1263,8 +1678,8 @@ internal partial class Module1
                 if (e->uiCurrentX10State != 10)
                 {
                     TransferOpenFile(e);
+                    e->uiCurrentX10State = 14;
                 }
-                e->uiCurrentX10State = 14;
                 break;
             case 1:
                 fv((cMIDIPort*)e, tHeaderType.X10ChangeLoc);
@@ -1572,13 +1987,80 @@ internal partial class Module1
         return ready;
     }
 
+    internal static unsafe void je([In][Out] X10FileTransfer* e)
+    {
+        uint count = MidiInPortBytesAvailable((cMIDIInPort*)((byte*)e + 76));
+        for (uint i = 0u; i < count; i = i + 1u)
+        {
+            *((byte*)e->pucRXBuf + i) = Module1.MidiInRing[Module1.aq];
+            Module1.aq = (Module1.aq + 1u) % 2048u;
+        }
+        e->iRXBufOffset = (int)count;
+    }
+
     internal static unsafe void TransferGetStatusText([In][Out] X10FileTransfer* e, sbyte* TextBuffer, int iBufSize)
     {
+        string text;
+        switch ((tX10State)e->uiCurrentX10State)
+        {
+            case tX10State.OpenPorts:
+            case tX10State.WaitPorts:
+                text = "Opening MIDI ports";
+                break;
+            case tX10State.BuildHeader:
+            case tX10State.SendHeader:
+                text = "Sending header";
+                break;
+            case tX10State.WaitResponse:
+            case tX10State.WaitTimeout:
+                text = "Waiting for packet " + e->uiPacketsSent + " of " + e->uiTotalPackets;
+                break;
+            case tX10State.SendEOF:
+            case tX10State.Close:
+                text = "Closing";
+                break;
+            case tX10State.Done:
+                text = "Done";
+                break;
+            case tX10State.Cancelled:
+                text = "Cancelled by the device";
+                break;
+            case tX10State.Error:
+                text = "Error";
+                break;
+            case tX10State.TimedOut:
+                text = "Timed out";
+                break;
+            default:
+                text = "Sending packet " + e->uiPacketsSent + " of " + e->uiTotalPackets;
+                break;
+        }
+        IntPtr ansi = Marshal.StringToHGlobalAnsi(text);
+        strcpy_s(TextBuffer, (uint)iBufSize, (sbyte*)ansi);
+        Marshal.FreeHGlobal(ansi);
     }
 
     internal static unsafe void TransferSetTimeout([In][Out] X10FileTransfer* e, int iTO)
     {
         e->uiResponseTimeOut = iTO;
+    }
+
+    internal static unsafe X10FileTransfer* TransferInit([In][Out] X10FileTransfer* e)
+    {
+        *e = default(X10FileTransfer);
+        MidiInPortInit((cMIDIInPort*)((byte*)e + 76));
+        e->hFirstUpdateHeader = (byte*)@new(256u);
+        e->pucRXBuf = (sbyte*)@new(2048u);
+        TransferReset(e);
+        return e;
+    }
+
+    internal static unsafe void TransferFree([In][Out] X10FileTransfer* e)
+    {
+        TransferClose(e);
+        MidiInPortFree((cMIDIInPort*)((byte*)e + 76));
+        delete(e->hFirstUpdateHeader);
+        delete(e->pucRXBuf);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]

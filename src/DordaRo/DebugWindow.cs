@@ -325,7 +325,7 @@ namespace DordaRo
 			bBlindTransfer = EnableBlindTransfer.Checked;
 
 			// Validate input
-			if( iTimeBetweenPackets > 150 || iTimeBetweenPackets < 4 )
+			if( iTimeBetweenPackets > 150 || iTimeBetweenPackets < 5 )
 			{
 				MessageBox.Show("Invalid Value for Time between packets, please choose a value between 5 and 150", "Error...");
 				// An out-of-range value falls back to 25 ms rather than to the previous setting,
@@ -334,7 +334,7 @@ namespace DordaRo
 			}
 			else if( bBlindTransfer && iTimeBetweenPackets < 25)
 			{
-				// This branch is only reached for values from 4 to 150, so blind transfer raises
+				// This branch is only reached for values from 5 to 150, so blind transfer raises
 				// the lower bound to 25. For example, 10 ms becomes 25.
 				MessageBox.Show("Invalid value for time between packets - with blind transfer use no less than 25 ms");
 				iTimeBetweenPackets = 25;
@@ -348,6 +348,64 @@ namespace DordaRo
 			// Any toggle, on or off, resets the packet pause to 25 ms, the lowest value accepted
 			// with blind transfer, and overwrites whatever the user typed.
 			TimeBetweenPackets.Text = System.Convert.ToString(25);
+		}
+
+		private void Unlock_Button_Click(object sender, System.EventArgs e)
+		{
+			SendCommand(tHeaderType.UnlockDefaults, "unlock the default songs");
+		}
+
+		private void LockDefaults_Click(object sender, System.EventArgs e)
+		{
+			SendCommand(tHeaderType.LockDefaults, "lock the default songs");
+		}
+
+		/// <summary>
+		/// Sends the device one command through the chosen ports and tells whether it acknowledged it.
+		/// </summary>
+		private unsafe void SendCommand(tHeaderType HeaderType, string sCommand)
+		{
+			if(iSelectedOutPort == -1)
+			{
+				MessageBox.Show("Please choose a MIDI Out device first (Options, Midi Devices).", "Error...");
+				return;
+			}
+			X10FileTransfer* ptTransfer = Module1.TransferInit((X10FileTransfer*)Module1.@new((uint)sizeof(X10FileTransfer)));
+			ptTransfer->cMIDIInPort.iBufferSize = System.Convert.ToInt32(SizeOfMIDIInBufferTextBox.Text);
+			ptTransfer->cMIDIInPort.iNumBuffers = System.Convert.ToInt32(NumberOfMIDIInBuffersTextBox.Text);
+			uint uiResult = Module1.ez(&ptTransfer->cMIDIInPort, (uint)iSelectedInPort);
+			if(uiResult == 0)
+				uiResult = Module1.MidiOutPortOpen((cMIDIOutPort*)ptTransfer, (uint)iSelectedOutPort);
+			if(uiResult == 0)
+			{
+				Module1.fv((cMIDIPort*)ptTransfer, HeaderType);
+				uiResult = Module1.fl((cMIDIOutPort*)ptTransfer, (uint)iSelectedOutPort, ptTransfer->hFirstUpdateHeader);
+			}
+			// The answer is waited for as long as a transfer waits for one.
+			bool bAnswered = false;
+			for(int iWait = 0; uiResult == 0 && !bAnswered && iWait <= iTimeOut / 10; iWait++)
+			{
+				if(Module1.MidiInPortBytesAvailable(&ptTransfer->cMIDIInPort) > 0)
+				{
+					Module1.je(ptTransfer);
+					bAnswered = Module1.TransferParseInput(ptTransfer);
+				}
+				else
+					Module1.Sleep(10);
+			}
+			bool bAcknowledged = bAnswered && Module1.TransferGetResponse(ptTransfer) == 127;
+			Module1.TransferFree(ptTransfer);
+			Module1.delete(ptTransfer);
+			if(uiResult != 0)
+			{
+				char* szError = stackalloc char[256];
+				Module1.midiOutGetErrorTextW(uiResult, szError, 256);
+				MessageBox.Show(new String(szError), "Error...");
+			}
+			else if(bAcknowledged)
+				MessageBox.Show("The device acknowledged the command to " + sCommand + ".", "Done");
+			else
+				MessageBox.Show("The device did not acknowledge the command to " + sCommand + ".", "Error...");
 		}
 	}
 }

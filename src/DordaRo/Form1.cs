@@ -345,6 +345,112 @@ namespace DordaRo {
         #endregion
 
         #region ONLOADED METHODS
+        private unsafe void Form1_Load(object sender, System.EventArgs e) {
+            // The chosen ports are kept in a file beside the program, as MIDIINPORT=n and MIDIOUTPORT=n.
+            appPath = Path.Combine(Path.GetDirectoryName(typeof(Form1).Assembly.Location), "MidiPorts.ini");
+            iSelectedInPort = -1;
+            iSelectedOutPort = -1;
+            // The defaults that the Advanced Options dialog shows.
+            iTimeBetweenSongs = 100;
+            iTimeBetweenPackets = 50;
+            iTimeOut = 300;
+            uiMidiInBlockSize = 32;
+            uiMidiInNumberOfBuffers = 32;
+
+            cMIDIPort* port = (cMIDIPort*)Module1.@new((uint)sizeof(cMIDIPort));
+            uiNumOutPorts = Module1.MidiPortGetOutDeviceCount(port);
+            asOutPortNames = new String[uiNumOutPorts];
+            for(uint uiCnt=0;uiCnt<uiNumOutPorts;uiCnt++) {
+                asOutPortNames[uiCnt] = new String(Module1.MidiPortGetOutDeviceName(port,uiCnt));
+            }
+            uiNumInPorts = Module1.MidiPortGetInDeviceCount(port);
+            asInPortNames = new String[uiNumInPorts];
+            for(uint uiCnt=0;uiCnt<uiNumInPorts;uiCnt++) {
+                asInPortNames[uiCnt] = new String(Module1.MidiPortGetInDeviceName(port,uiCnt));
+            }
+            Module1.delete(port);
+
+            if(File.Exists(appPath)) {
+                foreach(String sLine in File.ReadAllLines(appPath)) {
+                    int iPort;
+                    if(sLine.StartsWith("MIDIINPORT=") && int.TryParse(sLine.Substring(11), out iPort))
+                        iSelectedInPort = iPort;
+                    if(sLine.StartsWith("MIDIOUTPORT=") && int.TryParse(sLine.Substring(12), out iPort))
+                        iSelectedOutPort = iPort;
+                }
+            }
+            // A saved port that this machine doesn't have counts as none.
+            if(iSelectedInPort < -1 || iSelectedInPort >= uiNumInPorts)
+                iSelectedInPort = -1;
+            if(iSelectedOutPort < -1 || iSelectedOutPort >= uiNumOutPorts)
+                iSelectedOutPort = -1;
+            UpdateLabel();
+        }
+
+        /// <summary>
+        /// Adds the MIDI files (*.mid, any letter case) of asMidiFileNames that exist and aren't in the
+        /// list yet, keeping asSongsInList in the order of the rows.
+        /// </summary>
+        private void ValidateFileArray() {
+            foreach(String sFile in asMidiFileNames) {
+                if(!sFile.EndsWith(".mid", StringComparison.OrdinalIgnoreCase) || !File.Exists(sFile))
+                    continue;
+                if(asSongsInList != null && Array.IndexOf(asSongsInList, sFile) >= 0)
+                    continue;
+                Array.Resize(ref asSongsInList, (asSongsInList == null ? 0 : asSongsInList.Length) + 1);
+                asSongsInList[asSongsInList.Length - 1] = sFile;
+                MIDI_SONG_LIST.Items.Add(Path.GetFileName(sFile));
+            }
+            uiNumFiles = (uint)MIDI_SONG_LIST.Items.Count;
+        }
+
+        private unsafe void LOAD_SONGS_TO_DEC_Click(object sender, System.EventArgs e) {
+            if(MIDI_SONG_LIST.CheckedItems.Count == 0) {
+                MessageBox.Show("Please check the songs to transfer.", "Error...");
+                return;
+            }
+            if(iSelectedInPort == -1 || iSelectedOutPort == -1) {
+                MessageBox.Show("Please choose the MIDI In and Out devices (Options, Midi Devices).", "Error...");
+                return;
+            }
+            asCheckedSongs = new String[0];
+            asX10FileNames = new String[0];
+            foreach(int index in MIDI_SONG_LIST.CheckedIndices) {
+                FenderMidiFile* mf = Module1.MidiFileInit((FenderMidiFile*)Module1.@new((uint)sizeof(FenderMidiFile)));
+                fixed(char* szPath = asSongsInList[index]) {
+                    Module1.CopyFilePath((a.n*)((byte*)mf + 2), szPath);
+                }
+                char* szX10Path = Module1.MidiFileConvert(mf);
+                String sX10FileName = (szX10Path == null) ? null : new String(szX10Path);
+                Module1.MidiFileDestroy(mf, 1);
+                if(sX10FileName == null) {
+                    MessageBox.Show("Could not convert " + asSongsInList[index] + ", it is left out.", "Error...");
+                    continue;
+                }
+                Array.Resize(ref asCheckedSongs, asCheckedSongs.Length + 1);
+                asCheckedSongs[asCheckedSongs.Length - 1] = asSongsInList[index];
+                Array.Resize(ref asX10FileNames, asX10FileNames.Length + 1);
+                asX10FileNames[asX10FileNames.Length - 1] = sX10FileName;
+            }
+            if(asX10FileNames.Length == 0)
+                return;
+
+            LoadFileDialog lfd = new LoadFileDialog();
+            lfd.LoadSongList(asCheckedSongs);
+            lfd.LoadX10SongList(asX10FileNames);
+            lfd.SetTimeBetweenSongs(iTimeBetweenSongs);
+            lfd.SetTimeBetweenPackets(iTimeBetweenPackets);
+            lfd.SetTimeOut(iTimeOut);
+            lfd.SetPorts(iSelectedInPort, iSelectedOutPort);
+            lfd.SetDebugEnabled(bDebugEnabled);
+            lfd.bBlindTransferEnabled = bBlindTransferEnabled;
+            lfd.uiMidiInBlockSize = uiMidiInBlockSize;
+            lfd.uiMidiInNumberOfBuffers = uiMidiInNumberOfBuffers;
+            if(mipv != null)
+                lfd.PassMidiInPortHandle(mipv);
+            lfd.ShowDialog();
+        }
+
         private void LOAD_MORE_SONGS_Click(object sender, System.EventArgs e) {
             openMIDIFileDialog.ShowDialog();
         }
@@ -375,8 +481,7 @@ namespace DordaRo {
         }
         private void REMOVE_SELECTED_Click(object sender, System.EventArgs e) {
             int iMaxSongs=MIDI_SONG_LIST.Items.Count;
-            // Nothing is rebuilt when the list is empty or nothing is checked; the steps after
-            // this block still run.
+            // Nothing changes when the list is empty or nothing is checked.
             if((iMaxSongs >0)&&(MIDI_SONG_LIST.CheckedItems.Count >0)) {
                 int iArrayIndex=0;
             
@@ -393,19 +498,16 @@ namespace DordaRo {
                         iArrayIndex++;
                     }
                 }
+                try {
+                    Array.Resize(ref asSongsInList,asUnCheckedSongs.Length);
+                }
+                catch (NullReferenceException) {
+                    Array.Resize(ref asSongsInList,0);
+                }
+                // asSongsInList is replaced by the same array object as asUnCheckedSongs, so the two
+                // fields share one array after this line, and the resize above is overwritten.
+                asSongsInList = asUnCheckedSongs;
             }
-            // asUnCheckedSongs is still null when no removal has run yet; Array.Resize then throws
-            // NullReferenceException on .Length, and the fallback leaves asSongsInList as an empty
-            // array.
-            try {
-                Array.Resize(ref asSongsInList,asUnCheckedSongs.Length);
-            }
-            catch (NullReferenceException) {
-                Array.Resize(ref asSongsInList,0);
-            }
-            // asSongsInList is replaced by the same array object as asUnCheckedSongs, so the two
-            // fields share one array after this line, and the resize above is overwritten.
-            asSongsInList = asUnCheckedSongs;
             // remove checked items from the list;...
             while(MIDI_SONG_LIST.CheckedItems.Count >0) {
                 for(int index=0; index<MIDI_SONG_LIST.Items.Count;index++) {

@@ -37,6 +37,9 @@ namespace DordaRo
         public bool bBlindTransferEnabled;
         public uint uiMidiInBlockSize;
         public uint uiMidiInNumberOfBuffers;
+        private int iInPort, iOutPort;
+        private unsafe X10FileTransfer* ptTransfer;
+        private IntPtr ipX10FileName;
 
         private System.ComponentModel.IContainer components;
 
@@ -191,6 +194,104 @@ namespace DordaRo
             this.asFileNames = asFileNames_FromMain;
         }
 
+        private unsafe void LoadFileDialog_Load( object sender, EventArgs e )
+        {
+            ipHandShakeDebug = Marshal.AllocHGlobal( 256 );
+            ipLFDebugText = Marshal.AllocHGlobal( 256 );
+            ptTransfer = Module1.TransferInit( (X10FileTransfer*)Module1.@new( (uint)sizeof( X10FileTransfer ) ) );
+            Module1.TransferSetInPort( ptTransfer, iInPort );
+            Module1.TransferSetOutPort( ptTransfer, iOutPort );
+            ptTransfer->uiMidiInBlockSize = (int)uiMidiInBlockSize;
+            ptTransfer->uiMidiInNumberOfBuffers = (int)uiMidiInNumberOfBuffers;
+            // Blind transfer takes every packet as acknowledged.
+            ptTransfer->bAckPacketReady = (byte)( bBlindTransferEnabled ? 1 : 0 );
+            // One packet goes out a tick, so the tick is the pause between packets; the time-out
+            // counts ticks.
+            ProgressBarUpdater.Interval = Math.Max( 1, iTimeBetweenPackets );
+            Module1.TransferSetTimeout( ptTransfer, iTimeOut / ProgressBarUpdater.Interval );
+            StartSong();
+            ProgressBarUpdater.Start();
+        }
+
+        private unsafe void StartSong()
+        {
+            Marshal.FreeHGlobal( ipX10FileName );
+            ipX10FileName = Marshal.StringToHGlobalUni( asX10FileNames[iCurrentSong] );
+            ptTransfer->szFilePath = (char*)ipX10FileName;
+            Module1.TransferReset( ptTransfer );
+            CurrentFileLabel.Text = System.IO.Path.GetFileName( asFileNames[iCurrentSong] );
+        }
+
+        private unsafe void ProgressBarUpdater_Tick( object sender, EventArgs e )
+        {
+            ProgressBarUpdater.Interval = Math.Max( 1, iTimeBetweenPackets );
+            tX10State state;
+            int iSent, iTotal;
+            do
+            {
+                Module1.TransferStep( ptTransfer );
+                state = Module1.MidiPortGetProgress( (cMIDIPort*)ptTransfer, &iSent, &iTotal );
+            }
+            while( state != tX10State.WaitResponse && state != tX10State.WaitTimeout && state != tX10State.WaitPorts
+                && state != tX10State.Done && state != tX10State.Cancelled && state != tX10State.Error && state != tX10State.TimedOut );
+            iPacketsSent = iSent;
+            iTotalPackets = Math.Max( 1, iTotal );
+            FileProgressBar.Maximum = iTotalPackets;
+            FileProgressBar.Value = Math.Min( iPacketsSent, iTotalPackets );
+            OverallProgressBar.Value = iCurrentSong * 100 + FileProgressBar.Value * 100 / iTotalPackets;
+
+            Module1.TransferGetStatusText( ptTransfer, (sbyte*)ipLFDebugText, 256 );
+            sLFDebugText = Marshal.PtrToStringAnsi( ipLFDebugText );
+            LFDDebugText.Text = sLFDebugText;
+            if( bDebugEnabled )
+            {
+                Module1.TransferGetStatusText( ptTransfer, (sbyte*)ipHandShakeDebug, 256 );
+                sHandShakeDebug = Marshal.PtrToStringAnsi( ipHandShakeDebug ) + ", answer " + Module1.TransferGetResponse( ptTransfer ).ToString( "X2" );
+                HandShakeDebug.Text = sHandShakeDebug;
+                HandShakeDebug.Visible = true;
+            }
+            if( bEnableInPortView && ptTransfer->iRXBufOffset > 0 )
+            {
+                byte[] abReceived = new byte[ptTransfer->iRXBufOffset];
+                Marshal.Copy( (IntPtr)ptTransfer->pucRXBuf, abReceived, 0, abReceived.Length );
+                sPortText = BitConverter.ToString( abReceived );
+                mipv.MidiInText.AppendText( sPortText + Environment.NewLine );
+                ptTransfer->iRXBufOffset = 0;
+            }
+
+            if( state == tX10State.Done )
+            {
+                iCurrentSong++;
+                OverallProgressBar.Value = iCurrentSong * 100;
+                if( iCurrentSong < iTotalFiles )
+                {
+                    StartSong();
+                    ProgressBarUpdater.Interval = Math.Max( 1, iTimeBetweenSongs );
+                    return;
+                }
+                ProgressBarUpdater.Stop();
+                LFDDebugText.Text = "All songs transferred";
+            }
+            else if( state == tX10State.Cancelled || state == tX10State.Error || state == tX10State.TimedOut )
+            {
+                ProgressBarUpdater.Stop();
+                Module1.TransferClose( ptTransfer );
+                LFDDebugText.Text = sLFDebugText + ": transfer stopped";
+            }
+        }
+
+        private void LFD_OK_Click( object sender, EventArgs e )
+        {
+            Close();
+        }
+
+        private unsafe void LFD_Abort_Click( object sender, EventArgs e )
+        {
+            ProgressBarUpdater.Stop();
+            Module1.TransferClose( ptTransfer );
+            Close();
+        }
+
         private void LoadFileDialog_FormClosed( object sender, FormClosedEventArgs e )
         {
             // These buffers are unmanaged and only freed on close, so each pointer must be
@@ -198,6 +299,15 @@ namespace DordaRo
             Marshal.FreeHGlobal( ipHandShakeDebug );
             Marshal.FreeHGlobal( ipLFDebugText );
             Marshal.FreeHGlobal( ipPortText );
+            FreeTransfer();
+        }
+
+        private unsafe void FreeTransfer()
+        {
+            ProgressBarUpdater.Stop();
+            Module1.TransferFree( ptTransfer );
+            Module1.delete( ptTransfer );
+            Marshal.FreeHGlobal( ipX10FileName );
         }
 
         public void SetTimeBetweenSongs( int iTBS )
@@ -208,6 +318,17 @@ namespace DordaRo
         public void SetTimeBetweenPackets( int iTBP )
         {
             iTimeBetweenPackets = iTBP;
+        }
+
+        public void SetTimeOut( int iTO )
+        {
+            iTimeOut = iTO;
+        }
+
+        public void SetPorts( int iInP, int iOutP )
+        {
+            iInPort = iInP;
+            iOutPort = iOutP;
         }
 
         public void SetDebugEnabled( bool bDE )
