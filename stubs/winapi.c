@@ -148,7 +148,8 @@ uint32_t GetFileSize(void *handle, uint32_t *high)
 
 /* ---- the C runtime, with 16-bit wide characters ---- */
 
-uint32_t wcsnlen(const WCHAR *s, uint32_t max)
+/* Calls inside this library would bind to libc's functions of the same names. */
+static uint32_t wide_length(const WCHAR *s, uint32_t max)
 {
     uint32_t n = 0;
     while (n < max && s[n])
@@ -156,12 +157,17 @@ uint32_t wcsnlen(const WCHAR *s, uint32_t max)
     return n;
 }
 
+uint32_t wcsnlen(const WCHAR *s, uint32_t max)
+{
+    return wide_length(s, max);
+}
+
 int wcscpy_s(WCHAR *dst, uint32_t size, const WCHAR *src)
 {
     uint32_t n;
     if (dst == NULL || src == NULL || size == 0)
         return EINVAL;
-    n = wcsnlen(src, size);
+    n = wide_length(src, size);
     if (n == size) {
         dst[0] = 0;
         return ERANGE;
