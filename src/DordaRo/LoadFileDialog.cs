@@ -262,6 +262,7 @@ namespace DordaRo
             if( state == tX10State.Done )
             {
                 iCurrentSong++;
+                FileProgressBar.Value = FileProgressBar.Maximum;
                 OverallProgressBar.Value = iCurrentSong * 100;
                 if( iCurrentSong < iTotalFiles )
                 {
