@@ -886,7 +886,10 @@ internal partial class Module1
         if (result == 0u)
         {
             result = midiOutLongMsg(e->hMIDIOut, &header, 64u);
-            midiOutUnprepareHeader(e->hMIDIOut, &header, 64u);
+            while (midiOutUnprepareHeader(e->hMIDIOut, &header, 64u) == 65u/*MIDIERR_STILLPLAYING*/)
+            {
+                Sleep(1u);
+            }
         }
         return result;
     }
@@ -1231,7 +1234,8 @@ internal partial class Module1
         bool result = ReadFile(e->hFileIn, bytes, (uint)MidiHeaderGetSize(header), &read, null) != 0
             && read == (uint)MidiHeaderGetSize(header)
             && bytes[0] == 'M' && bytes[1] == 'T' && bytes[2] == 'h' && bytes[3] == 'd'
-            && MidiHeaderGetLength(header) == 6u;
+            && MidiHeaderGetLength(header) == 6u
+            && MidiHeaderGetFormat(header) == 0u;
         return result;
     }
 

@@ -49,6 +49,12 @@ namespace DordaRo.Tests
             string text = Path.Combine(folder, "notes.mid");
             File.WriteAllText(text, "not a MIDI file at all");
             string cutShort = TestSupport.WriteMidi(folder, "short.mid", Song);
+            // Format 1: an empty first track, then the song.
+            string formatOne = TestSupport.WriteMidi(folder, "format1.mid", 0x00, 0xFF, 0x2F, 0x00);
+            byte[] twoTracks = File.ReadAllBytes(formatOne).Concat(File.ReadAllBytes(cutShort).Skip(14)).ToArray();
+            twoTracks[9] = 1;
+            twoTracks[11] = 2;
+            File.WriteAllBytes(formatOne, twoTracks);
             File.WriteAllBytes(cutShort, File.ReadAllBytes(cutShort).Take(40).ToArray());
             // 100 notes at one time overflow the record's 256 bytes.
             byte[] chord = Enumerable.Range(0, 100).SelectMany(i => new byte[] { 0x00, 0x90, (byte)i, 0x40 })
@@ -56,12 +62,13 @@ namespace DordaRo.Tests
             string overflow = TestSupport.WriteMidi(folder, "chord.mid", chord);
             string missing = Path.Combine(folder, "missing.mid");
 
-            int openFiles = TestSupport.OpenFileCount();
+            int openFiles = TestSupport.OpenFileCount(folder);
             Assert.Null(TestSupport.Convert(text));
             Assert.Null(TestSupport.Convert(cutShort));
             Assert.Null(TestSupport.Convert(overflow));
             Assert.Null(TestSupport.Convert(missing));
-            Assert.Equal(openFiles, TestSupport.OpenFileCount());
+            Assert.Null(TestSupport.Convert(formatOne));
+            Assert.Equal(openFiles, TestSupport.OpenFileCount(folder));
         }
 
         [Fact]

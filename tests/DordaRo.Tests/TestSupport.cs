@@ -45,9 +45,18 @@ namespace DordaRo.Tests
             return result;
         }
 
-        internal static int OpenFileCount()
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int readlink(string path, byte[] target, int size);
+
+        /// <summary>How many of the process's descriptors are open on files in the folder.</summary>
+        internal static int OpenFileCount(string folder)
         {
-            return Directory.GetFiles("/proc/self/fd").Length;
+            var target = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd").Count(fd =>
+            {
+                int length = readlink(fd, target, target.Length);
+                return length > 0 && System.Text.Encoding.UTF8.GetString(target, 0, length).StartsWith(folder + "/");
+            });
         }
 
         /// <summary>A transfer of the file through the stand-in ports, 32 MIDI-in buffers of 32 bytes.</summary>
