@@ -1163,7 +1163,7 @@ internal partial class Module1
         e->iRealTrkLen = e->iRealTrkLen + (int)deltaLength;
         *((byte*)e + 1052 + e->iRealTrkLen) = (byte)e->iDataInBuf;
         e->iRealTrkLen = e->iRealTrkLen + 1;
-        for (uint i = 0u; i <= (uint)e->iDataInBuf; i = i + 1u)
+        for (uint i = 0u; i < (uint)e->iDataInBuf; i = i + 1u)
         {
             *((byte*)e + 1052 + e->iRealTrkLen) = *((byte*)e + 1308 + i);
             e->iRealTrkLen = e->iRealTrkLen + 1;
@@ -1682,7 +1682,7 @@ internal partial class Module1
                 if (e->uiCurrentX10State != 10)
                 {
                     TransferOpenFile(e);
-                    e->uiCurrentX10State = 14;
+                    e->uiCurrentX10State = e->hFileHandle != (void*)-1 ? 14u : 10u;
                 }
                 break;
             case 1:

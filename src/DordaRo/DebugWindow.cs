@@ -303,23 +303,23 @@ namespace DordaRo
 			// Copies user input from MDI Form to local Variavles
 			iSelectedInPort = iSIP;
 			iSelectedOutPort = iSOP;
+			// The check box goes first, since checking it resets the packet pause box.
+			bBlindTransfer = bBTE;
+			EnableBlindTransfer.Checked = bBlindTransfer;
 			iTimeBetweenSongs = iTBS;				//Pace between song sends - ms
 			TimeBetweenSongs.Text = System.Convert.ToString(iTimeBetweenSongs);
 			iTimeBetweenPackets = iTBP;				//Pace between packets - ms
 			TimeBetweenPackets.Text = System.Convert.ToString(iTimeBetweenPackets);
 			iTimeOut = iTO;							//ms to wait before timing out packet sequence
 			TimeOut.Text = System.Convert.ToString(iTimeOut);
-			bBlindTransfer = bBTE;
-			EnableBlindTransfer.Checked = bBlindTransfer;
 		}
 
 		private void DWOK_Click(object sender, System.EventArgs e)
 		{
 			//Copy the settings & Exit
-			iTimeBetweenSongs = System.Convert.ToInt32(TimeBetweenSongs.Text);
-			// Convert.ToInt32 throws FormatException on non-numeric text, so a stray letter stops
-			// the click before the later fields are copied.
-			iTimeBetweenPackets	= System.Convert.ToInt32(TimeBetweenPackets.Text);
+			iTimeBetweenSongs = int.TryParse(TimeBetweenSongs.Text, out int iValue) ? iValue : iTimeBetweenSongs;
+			// Text that isn't a whole number keeps the value that the dialog opened with.
+			iTimeBetweenPackets	= int.TryParse(TimeBetweenPackets.Text, out iValue) ? iValue : iTimeBetweenPackets;
 			bDebugEnabled = EnableDebugText.Checked;
 			bMidiInWindow = EnableMIDIInWindow.Checked;
 			bBlindTransfer = EnableBlindTransfer.Checked;
@@ -340,7 +340,7 @@ namespace DordaRo
 				iTimeBetweenPackets = 25;
 			}
 			// The timeout is read after validation and has no range check.
-			iTimeOut = System.Convert.ToInt32(TimeOut.Text);
+			iTimeOut = int.TryParse(TimeOut.Text, out iValue) ? iValue : iTimeOut;
 		}
 
 		private void EnableBlindTransfer_CheckedChanged(object sender, System.EventArgs e)

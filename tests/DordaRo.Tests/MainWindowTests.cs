@@ -68,6 +68,18 @@ namespace DordaRo.Tests
                 Assert.Equal(40, form.iTimeBetweenPackets);
                 Assert.Equal(500, form.iTimeOut);
                 Assert.True(TestSupport.Field<bool>(form, "bBlindTransferEnabled"));
+
+                // Reopened with blind transfer on, text that isn't a number keeps the values.
+                TestSupport.CloseDialogs(() => TestSupport.Call(form, "advancedOptionsToolStripMenuItem_Click", null, EventArgs.Empty), dialog =>
+                {
+                    TestSupport.Field<TextBox>(dialog, "TimeBetweenSongs").Text = "";
+                    TestSupport.Field<TextBox>(dialog, "TimeOut").Text = "5x";
+                    ((DebugWindow)dialog).DWOK.PerformClick();
+                    return true;
+                });
+                Assert.Equal(200, form.iTimeBetweenSongs);
+                Assert.Equal(40, form.iTimeBetweenPackets);
+                Assert.Equal(500, form.iTimeOut);
             }
         }
 

@@ -57,9 +57,13 @@ namespace DordaRo.Tests
                 remove.PerformClick();
                 Assert.Equal(new[] { "song1.mid", "song3.mid" }, list.Items.Cast<string>());
                 Assert.Equal(new[] { songs[0], songs[2] }, TestSupport.Field<string[]>(form, "asSongsInList"));
+                // After a removal, a song added and nothing checked.
+                Drop(form, songs[3]);
+                remove.PerformClick();
+                Assert.Equal(new[] { songs[0], songs[2], songs[3] }, TestSupport.Field<string[]>(form, "asSongsInList"));
 
                 TestSupport.Field<Button>(form, "SELECT_ALL_BUTTON").PerformClick();
-                Assert.Equal(2, list.CheckedItems.Count);
+                Assert.Equal(3, list.CheckedItems.Count);
                 TestSupport.Field<Button>(form, "SELECT_NONE_BUTTON").PerformClick();
                 Assert.Empty(list.CheckedItems);
             }

@@ -27,7 +27,7 @@ namespace DordaRo.Tests
 
             Assert.Equal(tX10State.Done, TestSupport.Run(transfer));
             Assert.Equal(File.ReadAllBytes(song), File.ReadAllBytes(Path.Combine(device, "notes.midx10")));
-            Assert.Equal(7, transfer->uiTotalPackets); // header, 5 data packets, end of file
+            Assert.Equal(6, transfer->uiTotalPackets); // header, 4 data packets, end of file
             Assert.Equal(tMIDIInPortState.Closed, Module1.ay);
             Assert.Equal(tMIDIOutPortState.Closed, Module1.ba);
             TestSupport.Free(transfer);
