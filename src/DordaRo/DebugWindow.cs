@@ -371,8 +371,9 @@ namespace DordaRo
 				return;
 			}
 			X10FileTransfer* ptTransfer = Module1.TransferInit((X10FileTransfer*)Module1.@new((uint)sizeof(X10FileTransfer)));
-			ptTransfer->cMIDIInPort.iBufferSize = System.Convert.ToInt32(SizeOfMIDIInBufferTextBox.Text);
-			ptTransfer->cMIDIInPort.iNumBuffers = System.Convert.ToInt32(NumberOfMIDIInBuffersTextBox.Text);
+			// Text that isn't a whole number counts as the 32 that the boxes open with.
+			ptTransfer->cMIDIInPort.iBufferSize = int.TryParse(SizeOfMIDIInBufferTextBox.Text, out int iValue) ? iValue : 32;
+			ptTransfer->cMIDIInPort.iNumBuffers = int.TryParse(NumberOfMIDIInBuffersTextBox.Text, out iValue) ? iValue : 32;
 			uint uiResult = Module1.ez(&ptTransfer->cMIDIInPort, (uint)iSelectedInPort);
 			if(uiResult == 0)
 				uiResult = Module1.MidiOutPortOpen((cMIDIOutPort*)ptTransfer, (uint)iSelectedOutPort);

@@ -12,6 +12,7 @@ namespace DordaRo.Tests
             using (var window = new DebugWindow())
             {
                 window.SetVars(100, 50, 300, false, 0, 0);
+                TestSupport.Field<TextBox>(window, "SizeOfMIDIInBufferTextBox").Text = "x";
                 Assert.Equal(new[] { "Done" }, TestSupport.CloseDialogs(() => TestSupport.Call(window, "Unlock_Button_Click", null, EventArgs.Empty)));
                 Assert.Equal(tMIDIInPortState.Closed, Module1.ay);
                 Assert.Equal(tMIDIOutPortState.Closed, Module1.ba);
